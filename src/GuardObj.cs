@@ -33,6 +33,7 @@ namespace ASPNETCaptureGuard
 			{
 				mPath = value;
 				mFileSystemWatcher.Path = mPath;
+				mFileSystemWatcher.Filter = "*.htm";
 				mFileSystemWatcher.EnableRaisingEvents = true;
 				mFileSystemWatcher.Created +=new System.IO.FileSystemEventHandler(FileSystemWatcher_Created);
 				System.IO.DirectoryInfo dir = new System.IO.DirectoryInfo(mPath);
