@@ -38,6 +38,7 @@ namespace ASPNETCaptureGuard
 				mFileSystemWatcher.Created +=new System.IO.FileSystemEventHandler(FileSystemWatcher_Created);
 				System.IO.DirectoryInfo dir = new System.IO.DirectoryInfo(mPath);
 				System.IO.FileInfo[] files = dir.GetFiles("*.htm");
+				Array.Sort(files, delegate(System.IO.FileInfo a, System.IO.FileInfo b){return String.CompareOrdinal(a.Name, b.Name);});
 				foreach(System.IO.FileInfo file in files)
 				{
 					mDirSize += file.Length;

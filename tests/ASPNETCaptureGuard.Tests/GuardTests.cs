@@ -47,6 +47,44 @@ namespace ASPNETCaptureGuard.Tests
 			Assert.True(Capture.WaitFor(delegate{return Passes() >= count;}));
 		}
 
+		// Capture files on disk before the guard starts; what one pass leaves of them.
+		private string[] AfterOnePass(string folder, int maxSize, int keepDays)
+		{
+			Guard guard = StartGuard(folder, maxSize, keepDays);
+			try
+			{
+				WaitForPassesToBegin(2);
+			}
+			finally
+			{
+				StopGuard(guard);
+			}
+			Assert.Empty(mErrors);
+			return Directory.GetFiles(folder, "*.htm");
+		}
+
+		[Fact]
+		public void PassDeletesFilesPastKeepDays()
+		{
+			string folder = Capture.EmptyFolder("aged");
+			for(int days = 8; days <= 12; days++)
+			{
+				Capture.Write(folder, DateTime.Now.AddDays(-days), "old", "10.0.0." + days, "/old.aspx", 10);
+			}
+			string young = Capture.Write(folder, DateTime.Now.AddDays(-2), "new", "10.0.0.2", "/new.aspx", 10);
+			Assert.Equal(new string[]{young}, AfterOnePass(folder, 10, 7));
+		}
+
+		[Fact]
+		public void PassDeletesOldestFilesOverMaxSize()
+		{
+			string folder = Capture.EmptyFolder("sized");
+			Capture.Write(folder, DateTime.Now.AddHours(-3), "user", "10.0.0.3", "/a.aspx", 600000);
+			Capture.Write(folder, DateTime.Now.AddHours(-2), "user", "10.0.0.2", "/a.aspx", 600000);
+			string newest = Capture.Write(folder, DateTime.Now.AddHours(-1), "user", "10.0.0.1", "/a.aspx", 600000);
+			Assert.Equal(new string[]{newest}, AfterOnePass(folder, 1, 7));
+		}
+
 		[Fact]
 		public void NewCaptureFileIsReportedAndListed()
 		{
