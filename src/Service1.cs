@@ -56,6 +56,7 @@ namespace ASPNETCaptureGuard
 			// ServiceName
 			// 
 			this.ServiceName = "ASPNET Capture Guard Service";
+			this.CanPauseAndContinue = true;
 			((System.ComponentModel.ISupportInitialize)(this.eventLog1)).EndInit();
 			((System.ComponentModel.ISupportInitialize)(this.tmrInit)).EndInit();
 		}

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Threading;
 using Xunit;
 
 namespace ASPNETCaptureGuard.Tests
@@ -11,6 +12,9 @@ namespace ASPNETCaptureGuard.Tests
 		{
 			public void Start(){OnStart(new string[0]);}
 			public void Stop(){OnStop();}
+			// The host sends pause and continue only to a service that can take them.
+			public void Pause(){if(CanPauseAndContinue){OnPause();}}
+			public void Continue(){if(CanPauseAndContinue){OnContinue();}}
 		}
 
 		[Fact]
@@ -24,6 +28,28 @@ namespace ASPNETCaptureGuard.Tests
 			try
 			{
 				Assert.True(Capture.WaitFor(delegate{return File.Exists(clientIPList) && File.ReadAllText(clientIPList).Contains("10.1.2.3");}));
+			}
+			finally
+			{
+				service.Stop();
+			}
+		}
+
+		[Fact]
+		public void PausedServiceLeavesFolderAloneUntilContinued()
+		{
+			string folder = Capture.EmptyFolder("guarded");
+			HostedService service = new HostedService();
+			service.Start();
+			try
+			{
+				Assert.True(Capture.WaitFor(delegate{return File.Exists(Path.Combine(folder, "ClientIP_List.txt"));}));
+				service.Pause();
+				string old = Capture.Write(folder, DateTime.Now.AddDays(-30), "eve", "10.6.6.6", "/old.aspx", 10);
+				Thread.Sleep(2500);
+				Assert.True(File.Exists(old));
+				service.Continue();
+				Assert.True(Capture.WaitFor(delegate{return !File.Exists(old);}));
 			}
 			finally
 			{
