@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Threading;
 using Xunit;
@@ -17,6 +18,21 @@ namespace ASPNETCaptureGuard.Tests
 			public void Continue(){if(CanPauseAndContinue){OnContinue();}}
 		}
 
+		// Mono's file-backed event log, emptied for each test, stands in for the Windows Event Log.
+		public GuardServiceTests()
+		{
+			Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + Capture.EmptyFolder("eventlog"));
+		}
+
+		private static bool Said(string message)
+		{
+			foreach(EventLogEntry entry in new EventLog("ASPNETWatchDog").Entries)
+			{
+				if(entry.Source == "ASPNETCaptureGuard" && entry.Message == message){return true;}
+			}
+			return false;
+		}
+
 		[Fact]
 		public void StartedServiceGuardsItsConfiguredFolder()
 		{
@@ -28,6 +44,26 @@ namespace ASPNETCaptureGuard.Tests
 			try
 			{
 				Assert.True(Capture.WaitFor(delegate{return File.Exists(clientIPList) && File.ReadAllText(clientIPList).Contains("10.1.2.3");}));
+			}
+			finally
+			{
+				service.Stop();
+			}
+		}
+
+		[Fact]
+		public void ServiceWritesWhatItSaysToItsEventLog()
+		{
+			string folder = Capture.EmptyFolder("guarded");
+			HostedService service = new HostedService();
+			service.Start();
+			try
+			{
+				Assert.True(Capture.WaitFor(delegate{return Said("Guarding...guarded");}));
+				string file = Capture.Write(folder, DateTime.Now, "carol", "10.4.5.6", "/home.aspx", 10);
+				Assert.True(Capture.WaitFor(delegate{return Said("guarded:" + Path.GetFileName(file));}));
+				Assert.True(Said("ASPNETCaptureGuard OnStart"));
+				Assert.True(Said("Path=guarded,MaxSize=10,KeepDays=7,GuardInterval=1,LogFileCreated=True"));
 			}
 			finally
 			{
