@@ -96,8 +96,11 @@ namespace ASPNETCaptureGuard
 		{
 			string strData = ((System.IO.FileSystemWatcher)sender).Path + ":" +e.Name;
 			System.IO.FileInfo fi = new System.IO.FileInfo(e.FullPath);
-			mWorkQueue.Enqueue(fi);
-			if(mLogFileCreated)
+			lock(mWorkQueue.SyncRoot)
+			{
+				mWorkQueue.Enqueue(fi);
+			}
+			if(mLogFileCreated && this.OnFileCreated != null)
 			{
 				this.OnFileCreated(this,new FileCreatedEventArgs(strData));
 			}
@@ -126,9 +129,10 @@ namespace ASPNETCaptureGuard
 				bool blnDateGuard = false;
 				bool blnSizeGuard = false;
 
-				Queue workQ = (Queue)mWorkQueue.Clone();
+				Queue workQ;
 				lock(mWorkQueue.SyncRoot)
 				{
+					workQ = (Queue)mWorkQueue.Clone();
 					mWorkQueue.Clear();
 				}
 
@@ -143,32 +147,39 @@ namespace ASPNETCaptureGuard
 				long lngSafeDirSize1 = this.mDirSize;
 				foreach(System.IO.FileInfo fi in mDirQueue)
 				{
-					string strFileName = HttpUtility.UrlDecode(HttpUtility.UrlDecode(fi.Name));
-					string[] strArr = Regex.Split(strFileName ,"<%!%>");
-					string strDate =  strArr[0].Substring(0,4) +"/"+ strArr[0].Substring(4,2)+"/"+ strArr[0].Substring(6,2);
-					string strShortDate = strArr[0].Substring(0,8);
-					string strTime =  strArr[0].Substring(8,2)+":"+ strArr[0].Substring(10,2)+":"+ strArr[0].Substring(12,2);
-					string strClientIP = strArr[2];
-					string strUserName = strArr[1];
-					string strASPX_Page = strArr[4];
+					try
+					{
+						string strFileName = HttpUtility.UrlDecode(HttpUtility.UrlDecode(fi.Name));
+						string[] strArr = Regex.Split(strFileName ,"<%!%>");
+						string strDate =  strArr[0].Substring(0,4) +"/"+ strArr[0].Substring(4,2)+"/"+ strArr[0].Substring(6,2);
+						string strShortDate = strArr[0].Substring(0,8);
+						string strTime =  strArr[0].Substring(8,2)+":"+ strArr[0].Substring(10,2)+":"+ strArr[0].Substring(12,2);
+						string strClientIP = strArr[2];
+						string strUserName = strArr[1];
+						string strASPX_Page = strArr[4];
 					
-					DateTime dtFileDtm = DateTime.Parse(strDate + " " +strTime);
+						DateTime dtFileDtm = DateTime.Parse(strDate + " " +strTime);
 					
-					if(dtFileDtm > dtBorder){blnDateGuard = true;}
-					if(lngSafeDirSize1 < this.mMaxSize * 1000000){blnSizeGuard = true;}
-					if(!blnSizeGuard){lngSafeDirSize1 -= fi.Length;}
+						if(dtFileDtm > dtBorder){blnDateGuard = true;}
+						if(lngSafeDirSize1 < this.mMaxSize * 1000000L){blnSizeGuard = true;}
+						if(!blnSizeGuard){lngSafeDirSize1 -= fi.Length;}
 
-					if(!blnDateGuard){iDateIndex +=1;}
-					if(!blnSizeGuard){iSizeIndex++;}
-					//Client IP
-					mClientIPList.Sort();
-					if(mClientIPList.BinarySearch(strClientIP)<0){mClientIPList.Add(strClientIP);}
-					mASPXList.Sort();
-					if(mASPXList.BinarySearch(strASPX_Page)<0){mASPXList.Add(strASPX_Page);}
-					mUserList.Sort();
-					if(mUserList.BinarySearch(strUserName)<0){mUserList.Add(strUserName);}
-					mDateList.Sort();
-					if(mDateList.BinarySearch(strShortDate)<0){mDateList.Add(strShortDate);}
+						if(!blnDateGuard){iDateIndex +=1;}
+						if(!blnSizeGuard){iSizeIndex++;}
+						//Client IP
+						mClientIPList.Sort();
+						if(mClientIPList.BinarySearch(strClientIP)<0){mClientIPList.Add(strClientIP);}
+						mASPXList.Sort();
+						if(mASPXList.BinarySearch(strASPX_Page)<0){mASPXList.Add(strASPX_Page);}
+						mUserList.Sort();
+						if(mUserList.BinarySearch(strUserName)<0){mUserList.Add(strUserName);}
+						mDateList.Sort();
+						if(mDateList.BinarySearch(strShortDate)<0){mDateList.Add(strShortDate);}
+					}
+					catch(Exception e)
+					{
+						this.OnError(this,new ErrorEventArgs(e.ToString()+":"+mPath));
+					}
 				}
 
 				int iIndex = 0;

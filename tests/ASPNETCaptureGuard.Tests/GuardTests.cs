@@ -50,6 +50,7 @@ namespace ASPNETCaptureGuard.Tests
 		// Capture files on disk before the guard starts; what one pass leaves of them.
 		private string[] AfterOnePass(string folder, int maxSize, int keepDays)
 		{
+			mCreated.Clear();
 			Guard guard = StartGuard(folder, maxSize, keepDays);
 			try
 			{
@@ -83,6 +84,10 @@ namespace ASPNETCaptureGuard.Tests
 			Capture.Write(folder, DateTime.Now.AddHours(-2), "user", "10.0.0.2", "/a.aspx", 600000);
 			string newest = Capture.Write(folder, DateTime.Now.AddHours(-1), "user", "10.0.0.1", "/a.aspx", 600000);
 			Assert.Equal(new string[]{newest}, AfterOnePass(folder, 1, 7));
+			// MaxSize above 2147 MB still keeps what it holds.
+			string large = Capture.EmptyFolder("large");
+			string kept = Capture.Write(large, DateTime.Now.AddHours(-1), "user", "10.0.0.4", "/a.aspx", 10);
+			Assert.Equal(new string[]{kept}, AfterOnePass(large, 3000, 7));
 		}
 
 		[Fact]
@@ -113,12 +118,17 @@ namespace ASPNETCaptureGuard.Tests
 		public void HtmFileWithoutCaptureNameIsReportedAsError()
 		{
 			string folder = Capture.EmptyFolder("notcapture");
-			File.WriteAllText(Path.Combine(folder, "readme.htm"), "");
+			string readme = Path.Combine(folder, "readme.htm");
+			File.WriteAllText(readme, "");
+			string old = Capture.Write(folder, DateTime.Now.AddDays(-30), "old", "10.0.0.9", "/old.aspx", 10);
 			Guard guard = StartGuard(folder, 10, 7);
 			try
 			{
 				Assert.True(Capture.WaitFor(delegate{return mErrors.Count > 0;}));
 				Assert.EndsWith(":" + folder, (string)mErrors[0]);
+				// The pass goes on past it: the old capture is deleted, readme.htm is not.
+				Assert.True(Capture.WaitFor(delegate{return !File.Exists(old);}));
+				Assert.True(File.Exists(readme));
 			}
 			finally
 			{
