@@ -138,6 +138,7 @@ namespace ASPNETCaptureGuard
 
 				foreach(System.IO.FileInfo fi in workQ)
 				{
+					if(!fi.Exists){continue;}
 					mDirSize += fi.Length;
 					mDirQueue.Enqueue(fi);
 				}

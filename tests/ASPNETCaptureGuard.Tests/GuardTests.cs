@@ -98,6 +98,8 @@ namespace ASPNETCaptureGuard.Tests
 			try
 			{
 				DateTime now = DateTime.Now;
+				// One deleted before the pass leaves the others tracked.
+				File.Delete(Capture.Write(folder, now, "gone", "10.9.9.9", "/gone.aspx", 10));
 				string file = Capture.Write(folder, now, "bob", "192.168.7.9", "/admin/users.aspx", 10);
 				string reported = folder + ":" + Path.GetFileName(file);
 				Assert.True(Capture.WaitFor(delegate{return mCreated.Contains(reported);}));
