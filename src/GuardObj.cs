@@ -109,8 +109,8 @@ namespace ASPNETCaptureGuard
 		{
 			if(mDoGuardDone)
 			{
-				System.Threading.Thread myThre =new System.Threading.Thread(new System.Threading.ThreadStart(DoGuard));
-				myThre.Start();
+				System.Threading.Thread thrGuard =new System.Threading.Thread(new System.Threading.ThreadStart(DoGuard));
+				thrGuard.Start();
 			}
 		}
 		private void DoGuard()
