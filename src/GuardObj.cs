@@ -145,7 +145,7 @@ namespace ASPNETCaptureGuard
 
 				DateTime dtBorder = System.DateTime.Now.AddDays(-mKeepDays);
 
-				long lngSafeDirSize1 = this.mDirSize;
+				long lngSafeDirSize = this.mDirSize;
 				foreach(System.IO.FileInfo fi in mDirQueue)
 				{
 					try
@@ -162,8 +162,8 @@ namespace ASPNETCaptureGuard
 						DateTime dtFileDtm = DateTime.Parse(strDate + " " +strTime);
 					
 						if(dtFileDtm > dtBorder){blnDateGuard = true;}
-						if(lngSafeDirSize1 < this.mMaxSize * 1000000L){blnSizeGuard = true;}
-						if(!blnSizeGuard){lngSafeDirSize1 -= fi.Length;}
+						if(lngSafeDirSize < this.mMaxSize * 1000000L){blnSizeGuard = true;}
+						if(!blnSizeGuard){lngSafeDirSize -= fi.Length;}
 
 						if(!blnDateGuard){iDateIndex +=1;}
 						if(!blnSizeGuard){iSizeIndex++;}
