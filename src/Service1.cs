@@ -92,7 +92,7 @@ namespace ASPNETCaptureGuard
 			}
 			mGuards.Clear();
 		}
-		private void ConsoleWrite(string strInput)
+		private void LogWrite(string strInput)
 		{
 			eventLog1.WriteEntry(strInput);
 		}
@@ -103,7 +103,7 @@ namespace ASPNETCaptureGuard
 
 		protected override void OnContinue()
 		{
-			ConsoleWrite("In OnContinue.");
+			LogWrite("In OnContinue.");
 			foreach(Guard guard in mGuards)
 			{
 				guard.StartGuard();
@@ -112,7 +112,7 @@ namespace ASPNETCaptureGuard
 
 		protected override void OnPause()
 		{
-			ConsoleWrite("In OnPause.");
+			LogWrite("In OnPause.");
 			foreach(Guard guard in mGuards)
 			{
 				guard.StopGuard();
@@ -122,7 +122,7 @@ namespace ASPNETCaptureGuard
 		{
 			try
 			{
-				ConsoleWrite("ASPNETCaptureGuard OnInitialize");
+				LogWrite("ASPNETCaptureGuard OnInitialize");
 
 				mGuards.Clear();
 				for(int i=1;i<=100;i++)
@@ -139,7 +139,7 @@ namespace ASPNETCaptureGuard
 					int iGuardInterval = Convert.ToInt32((string)configDictionary["GuardInterval"]);
 					bool blnLogFileCreated = Convert.ToBoolean((string)configDictionary["LogFileCreated"]);
 
-					ConsoleWrite(String.Format("Path={0},MaxSize={1},KeepDays={2},GuardInterval={3},LogFileCreated={4}",
+					LogWrite(String.Format("Path={0},MaxSize={1},KeepDays={2},GuardInterval={3},LogFileCreated={4}",
 						strPath,iMaxSize,iKeepDays,iGuardInterval,blnLogFileCreated));
 
 					Guard guard = new Guard();
@@ -171,7 +171,7 @@ namespace ASPNETCaptureGuard
 		}
 		protected void File_Created(object sender, EventArgs e)
 		{
-			ConsoleWrite(((FileCreatedEventArgs)e).Data);
+			LogWrite(((FileCreatedEventArgs)e).Data);
 		}
 		protected void Error_Occured(object sender, EventArgs e)
 		{
